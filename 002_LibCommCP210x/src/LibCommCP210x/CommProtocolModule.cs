@@ -477,7 +477,7 @@ namespace LibCommCP210x
 
         public void resendSetModeJIG(JIG_MODE mode)
         {
-            string str = parseMessage(TYPE_MESSAGE.SET_MODE_JIG);
+            string str = parseMessage(TYPE_MESSAGE.SET_MODE_JIG, mode.ToString());
             privateSP.Write(str);
         }
         public void sendQueryGetADCValuesCHR(SerialPort sp)

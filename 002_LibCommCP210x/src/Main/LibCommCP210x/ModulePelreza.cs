@@ -27,6 +27,10 @@ namespace LibCommCP210x {
         // Input DLL name
         const string CP210xManu = "CP210xManufacturing.dll";
         const string CP210xRun = "CP210xRuntime.dll";
+        // Return codes of the DLL calls
+        internal static class CP210x_STATUS_CODES {
+            internal const int CP210x_SUCCESS = 0;
+        }
         // -------------------
         // Manufacturing DLLs
         // -------------------
