@@ -58,7 +58,10 @@ namespace LibBootSTM32
         {
             try
             {
-           
+                resultString = null;
+                Thread thread = new Thread(() => resultString = ExecuteCommand(command, 120000));
+                thread.IsBackground = true;
+                thread.Start();
             }
             catch (System.Threading.ThreadStartException) {}
             catch (System.Threading.ThreadAbortException) {}
