@@ -31,6 +31,8 @@ public sealed class ModuleStandIn : IDisposable
     readonly string comName;
     readonly Thread reader;
     volatile bool disposed;
+    // In command mode the module's GPS speaks on the same line, a sentence every half second.
+    DateTime gpsDue = DateTime.MaxValue;
 
     public ModuleStandIn(string comName)
     {
@@ -50,6 +52,11 @@ public sealed class ModuleStandIn : IDisposable
         string received = "";
         while (!disposed)
         {
+            if (DateTime.UtcNow >= gpsDue)
+            {
+                Send("$GPGGA,,,,,,0,00,99.99,,,,,,*48\r\n");
+                gpsDue = DateTime.UtcNow.AddMilliseconds(500);
+            }
             nint count = read(master, buffer, buffer.Length);
             if (count <= 0)
             {
@@ -86,9 +93,7 @@ public sealed class ModuleStandIn : IDisposable
             case "d": Send("+" + parts[0] + ";1#\r\n"); break;
             case "c":
                 Send("+c;1#\r\n");
-                // In command mode the GPS speaks on the same line, in a later write.
-                Thread.Sleep(500);
-                Send("$GPGGA,,,,,,0,00,99.99,,,,,,*48\r\n");
+                gpsDue = DateTime.UtcNow.AddMilliseconds(500);
                 break;
             case "z": if (data == Password) Send("+z;1#\r\n"); break;
             case "g": Send("+g;0#\r\n" + Diagnosis + "\r\n+g;1#\r\n"); break;

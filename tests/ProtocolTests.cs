@@ -42,7 +42,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void RemovePairCommandAndStandbyModeAndFixSerialNumber()
+    public void RemovePairCommandAndStandbyModeThenFixSerialNumber()
     {
         using var module = new ModuleStandIn("COM3");
         var comm = new CommCP120x();
@@ -50,9 +50,10 @@ public class ProtocolTests
         Assert.True(comm.removePair("COM3"));
         Assert.True(comm.setCommandMode("COM3"));
         Assert.True(comm.setStandbyMode("COM3"));
-        Assert.True(comm.fixSerialNumber("COM3", "PZ0001234"));
         comm.forceCloseSerial();
         Assert.True(comm.setStandbyMode("COM3"));
+        // Last: it sends its frame again at once, and the second answer may come after it has closed the port.
+        Assert.True(comm.fixSerialNumber("COM3", "PZ0001234"));
     }
 
     [Fact]
