@@ -27,6 +27,10 @@ public class DeviceTests : IDisposable
 
         // The device that the registry lacks gets the library's own fallback port.
         Assert.Equal(new[] { ((ushort)0xEA60, (ushort)0x10C4, "0001", "CP2102 USB to UART Bridge Controller", "COM7", 0u), ((ushort)0xEA61, (ushort)0x10C4, "0002", "Pelreza JIG", "COM18", 1u) }, devices);
+
+        // A device with no port is left out, and the devices after it stay.
+        File.WriteAllText(Path.Combine(parameters, "PortName"), "");
+        Assert.Equal(new[] { "0002" }, new CommCP120x().getListDevicesUSB().Select(d => d.SerialNumber));
     }
 
     [Fact]

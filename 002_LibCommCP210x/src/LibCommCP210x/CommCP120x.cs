@@ -38,6 +38,7 @@ namespace LibCommCP210x
 
             for (uint i = 0; i < numDevices; i++)
             {
+                ex = null;
                 if (CP210X_Class_Comm.open(i, ref CP210xHandle) != CP210X_Class_Comm.CP210x_STATUS_CODES.CP210x_SUCCESS)
                 {
                     ex = new ExceptionCommCP210x("Fail open Device " + i);

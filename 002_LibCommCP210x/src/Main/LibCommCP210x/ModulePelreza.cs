@@ -380,6 +380,8 @@ namespace LibCommCP210x {
             } else {
                 // Cancel for an error.
                 startBootIsEnded = false;
+                // close the port
+                CP210X_Class_Comm.close(pointerCOM);
                 return false;
             }
         }
