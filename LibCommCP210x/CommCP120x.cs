@@ -9,7 +9,7 @@ namespace LibCommCP210x
 {
     public class CommCP120x
     {
-        StartBootSMT32 bootSTM32 = new StartBootSMT32();
+        StartBootSTM32 bootSTM32 = new StartBootSTM32();
 
         SerialPort privateSP;
 
@@ -181,7 +181,7 @@ namespace LibCommCP210x
 
         public bool startBootMode(string serialCom)
         {
-            bootSTM32 = new StartBootSMT32();
+            bootSTM32 = new StartBootSTM32();
             bootSTM32.startBootModeChild(serialCom);
             int count = 0;
             while (!bootSTM32.startBootIsEnded)

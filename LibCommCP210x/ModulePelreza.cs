@@ -318,12 +318,12 @@ namespace LibCommCP210x {
     }
     #endregion  
 
-    #region COM Port SMT32 Boot Mode
+    #region COM Port STM32 Boot Mode
 
     /// <summary>
-    /// Start the boot mode for SMT32 FW
+    /// Start the boot mode for STM32 FW
     /// </summary>
-    class StartBootSMT32
+    class StartBootSTM32
     {
         // pointer for a communication.       
         IntPtr pointerCOM = IntPtr.Zero;
