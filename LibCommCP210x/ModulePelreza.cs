@@ -421,7 +421,7 @@ namespace LibCommCP210x {
                 latch = 0x00;
             }
             int result = CP210X_Class_Comm.writeLatch(pointerCOM, mask, latch);
-            if (result != 0)
+            if (result != CP210X_Class_Comm.CP210x_STATUS_CODES.CP210x_SUCCESS)
             {
                 return false;
             }
